@@ -1,4 +1,3 @@
-using Device;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -522,7 +521,7 @@ namespace DeviceClasses
             lock (spdQueue)
             {
                 AvailableSpectra = spdQueue.Count;
-                return numSpectraRemaining == 0 ? SpectrStatus.Idle : SpectrStatus.Measuring;
+                return numSpectraRemaining == 0 ? SpectrStatus.Idle : SpectrStatus.TakingSpectrum;
             }
         }
 

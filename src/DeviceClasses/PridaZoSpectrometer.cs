@@ -489,6 +489,35 @@ namespace DeviceClasses
             return buffer;
         }
 
+        protected SpectrumData ConvertSpectrumFromDevice(byte[] buffer, int length)
+        {
+            // The reply holds the status word, the header and the pixel values.
+            GCHandle bufferHandle = GCHandle.Alloc(buffer, GCHandleType.Pinned);
+            SpectrumHeader header = Marshal.PtrToStructure<SpectrumHeader>(bufferHandle.AddrOfPinnedObject() + 4);
+            bufferHandle.Free();
+            if (length != 4 + 64 + header.PixelCount * 4)
+                throw new Exception("Unexpected number of bytes " + length.ToString() + " in received spectrum.");
+
+            SpectrumData spd = new SpectrumData();
+            spd.Values = new float[header.PixelCount];
+            System.Buffer.BlockCopy(buffer, 4 + 64, spd.Values, 0, header.PixelCount * 4);
+            spd.ExposureTime = header.ExposureTime * 1.0E-6f;
+            spd.Averaging = (int)header.Averaging;
+            spd.LoadLevel = header.LoadLevel;
+            spd.SensorTemperature = header.SensorTemperature;
+            spd.ExposureSettings = (SpectrumData.ExposureSettingsValues)header.ExposureSettings;
+            spd.AppliedProcessing = (SpectrumData.ProcessingValues)header.AppliedProcessing;
+            spd.DarkAvg = header.DarkAvg;
+            spd.ReadoutNoise = header.ReadoutNoise;
+            // The name field holds name, intensity unit and sample, separated by zeros.
+            string[] textInfo = System.Text.Encoding.ASCII.GetString(buffer, 4 + 32, 24).Split('\0');
+            spd.Name = textInfo[0];
+            spd.IntensityUnit = textInfo.Length > 1 ? textInfo[1] : "";
+            spd.Sample = textInfo.Length > 2 ? textInfo[2] : "";
+            spd.TimeStamp = date0 + TimeSpan.FromDays(header.Date) + TimeSpan.FromMilliseconds(header.Time * 0.1);
+            return spd;
+        }
+
         public override float[] GetSpectrum()
         {
             return GetSpectrumData().Values;

@@ -2,7 +2,7 @@ using System;
 
 namespace DeviceClasses
 {
-    public enum SpectrIntensityUnits { Counts, CountsPerMs, Transmittance, Reflectance, Absorbance, Calibrated }
+    public enum SpectrIntensityUnits { Counts, CountsPerMs, Transmittance, Reflectance, Absorbance, Calibrated, CalibratedPerMs, CalibratedPerS, Calibrated_Energy_Integration, Calibrated_Quanta_Integration }
     public enum DeviceSettingsType { Parameters = 1, DeviceProperties = 2, MeasuredValues = 3 }
     public enum SettingsDataType { Int32 = 0, UInt32 = 1, Float = 2, Version = 3, String = 4, Boolean = 5, Hex = 6, Date = 7 }
     public enum SpectrStatus { Idle, WaitingForTrigger, TakingSpectrum, WaitingForTemperature, PoweredOff = 8, SleepMode, NotConnected }

@@ -121,7 +121,7 @@ namespace DeviceClasses
 
         protected void checkLastError()
         {
-            if (lastError == SerialError.None)
+            if (lastError == 0)
                 return;
             if ((lastError & SerialError.Frame) != 0)
                 throw new CommunicationException("Serial port framing error.");

@@ -21,7 +21,17 @@ namespace DeviceClasses
 
 		public float SensorTemperature = -300;
 
-		public int ExposureSettings = 0;
+		[Flags]
+		public enum ExposureSettingsValues
+		{
+			DetInt_Set = 1,
+			Saturated = 1 << 1,
+			DetInt_Optimizing = 1 << 2,
+			ADCOutputMode_Set = 1 << 3,
+			ADCOutputMode_16bit = 1 << 4,
+			NotConverged = 1 << 5,
+		}
+		public ExposureSettingsValues ExposureSettings = 0;
 
 		[Flags]
 		public enum ProcessingValues
