@@ -130,6 +130,11 @@ namespace DeviceClasses
 
         public override void StartExposure(int NumSpectra)
         {
+            if (devType == DeviceType.PridaZo)
+            {
+                base.StartExposure(NumSpectra);
+                return;
+            }
             exposureType = ExposureTypes.Normal;
             // write Timing:StartExposure to random device for syncronization
             WriteInt(4, 1);
@@ -180,6 +185,8 @@ namespace DeviceClasses
 
         public override SpectrumData GetSpectrumData()
         {
+            if (devType == DeviceType.PridaZo)
+                return base.GetSpectrumData();
             int num = ReadBulk(0x4000);
 
             if (num != 52 + pixelCount * 4)
@@ -290,6 +297,9 @@ namespace DeviceClasses
             float ft;
             switch (intensityUnit)
             {
+                case SpectrIntensityUnits.Transmittance:
+                case SpectrIntensityUnits.Reflectance:
+                case SpectrIntensityUnits.Absorbance:
                 case SpectrIntensityUnits.Calibrated:
                 case SpectrIntensityUnits.CalibratedPerMs:
                 case SpectrIntensityUnits.CalibratedPerS:
