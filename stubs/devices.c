@@ -27,9 +27,9 @@ static usb_device qwave_usb = {
 	0xFF, 0, { 0x01, 0x81 }, 512, pridazo_bulk_out, NULL, NULL, &qwave
 };
 
-extern usb_device ocean_usb, dfu_usb, usbtmc_usb;
+extern usb_device ocean_usb, dfu_usb, usbtmc_usb, shortlink_usb;
 
-usb_device *usb_devices[] = { &pridazo_usb, &qmini_usb, &qwave_usb, &ocean_usb, &dfu_usb, &usbtmc_usb, NULL };
+usb_device *usb_devices[] = { &pridazo_usb, &qmini_usb, &qwave_usb, &ocean_usb, &dfu_usb, &usbtmc_usb, &shortlink_usb, NULL };
 
 __attribute__((constructor)) static void init_devices(void)
 {

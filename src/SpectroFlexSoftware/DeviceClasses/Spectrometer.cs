@@ -271,6 +271,8 @@ namespace DeviceClasses
 		{
 			List<ShortLinkSpectrometer> ret = new List<ShortLinkSpectrometer>();
 
+			foreach (string devicePath in FtdiWinUsbInterface.FindInterfaces())
+				ret.Add(new ShortLinkSpectrometer(devicePath));
 			return ret.ToArray();
 		}
 
@@ -302,7 +304,7 @@ namespace DeviceClasses
 				minExposureTime = ReadInt("LTN?") * 1e-6f;
 				maxExposureTime = ReadInt("LTP?") * 1e-6f;
 
-				rawspecbuffer = new int[pixelCount];
+				rawspecbuffer = new int[dataCount];
 				wavelengths = new float[pixelCount];
 				for (int i = 0; i < pixelCount; i++)
 				{
@@ -512,18 +514,25 @@ namespace DeviceClasses
 			{
 				checksum += replyBuffer[j];
 			}
-			if (checksum != 0)
+			if ((byte)checksum != 0)
 			{
 				throw new CommunicationException("Checksum error in spectrum.");
+			}
+
+			for (int p = 0; p < dataCount; p++)
+			{
+				rawspecbuffer[mirrorSpectrum ? dataCount - 1 - p : p] = BitConverter.ToUInt16(replyBuffer, 4 + 2 * p);
 			}
 		}		
 
 		void Write(string cmd)
 		{
+			sendReceiveMessage(cmd, replyBuffer);
 		}
 
 		public void WriteInt(string cmd, int value)
 		{
+			sendReceiveMessage(cmd + value, replyBuffer);
 		}
 
 		/// <summary>
@@ -533,6 +542,7 @@ namespace DeviceClasses
 		/// <returns>null terminated string form device.</returns>
 		public string ReadString(string cmd)
 		{
+			sendReceiveMessage(cmd, replyBuffer);
 			int i = Array.IndexOf<byte>(replyBuffer, 0, 4);
 			if (i < 0)
 			{
@@ -549,12 +559,13 @@ namespace DeviceClasses
 		/// <returns>32-bit integer value from device interpreted as signed integer.</returns>
 		public int ReadInt(string cmd)
 		{
+			sendReceiveMessage(cmd, replyBuffer);
 			return (int)System.BitConverter.ToInt32(replyBuffer, 4);
 		}
 
 		private int ReadBulk(string cmd)
 		{
-			return 0;
+			return sendReceiveMessage(cmd, replyBuffer);
 		}
 
 		void WriteBulk(string cmd)
@@ -575,6 +586,8 @@ namespace DeviceClasses
 				throw new Exception("Interface is closed.");
 			}
 			
+			byte[] message = System.Text.Encoding.ASCII.GetBytes(cmd);
+			usb.Write(message, message.Length);
 			int length = usb.Read(replyBuffer, replyBuffer.Length);
 			if (length == 0)
 			{
