@@ -1,9 +1,11 @@
 /* Stand-in for the parts of Windows' setupapi.dll, kernel32.dll and winusb.dll that WinUsbInterface
-   calls, in front of the simulated USB devices of devices.c. One library reached under every name
-   through symbolic links, so that all names share one device state. Not part of the library; never
-   built or loaded on Windows. */
+   calls, in front of the simulated USB devices of devices.c, and for kernel32's LoadLibrary,
+   GetProcAddress and FreeLibrary that EurecaBoard calls. One library (with ftd2xx.c) reached under
+   every name through symbolic links, so that all names share one device state. Not part of the
+   library; never built or loaded on Windows. */
 #include "usb.h"
 #include "sim.h"
+#include <dlfcn.h>
 #include <pthread.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -256,4 +258,26 @@ BOOL WinUsb_ControlTransfer(usb_device *dev, WINUSB_SETUP_PACKET setup, uint8_t 
 	pthread_mutex_unlock(&lock);
 	*transferred = ok ? n : 0;
 	return ok;
+}
+
+/* ---- kernel32.dll: loading a vendor library by its Windows path ---- */
+
+void *LoadLibrary(const char *name)
+{
+	char path[1024];
+	snprintf(path, sizeof(path), "%s", name);
+	for (char *c = path; *c; c++)
+		if (*c == '\\')
+			*c = '/';
+	return dlopen(path, RTLD_NOW);
+}
+
+void *GetProcAddress(void *module, const char *name)
+{
+	return dlsym(module, name);
+}
+
+BOOL FreeLibrary(void *module)
+{
+	return dlclose(module) == 0;
 }
