@@ -36,6 +36,8 @@ namespace DeviceClasses
 
 		public override void Open()
 		{
+			if (IsOpen)
+				Close();
 			port.Open();
 		}
 
