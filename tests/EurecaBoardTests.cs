@@ -17,8 +17,7 @@ public class EurecaBoardTests
         SpectrumData first = Spectra.Next(board), second = Spectra.Next(board);
         Assert.Equal(SpectrStatus.Idle, board.GetStatus());
         board.ExposureTime = 0.02f;
-        board.StartExposure(1);
-        SpectrumData longer = Spectra.Next(board);
+        SpectrumData longer = Spectra.Take(board);
         board.Close();
 
         Assert.Equal((0.01f, 1024), (second.ExposureTime, second.PixelCount));

@@ -11,12 +11,6 @@ public class OceanUsbSpectrometerTests
         return spectrometer;
     }
 
-    static SpectrumData take(Spectrometer spectrometer)
-    {
-        spectrometer.StartExposure();
-        return Spectra.Next(spectrometer);
-    }
-
     [Fact]
     public void TakesSpectraWithDarkAndReferenceAndLamp()
     {
@@ -37,12 +31,12 @@ public class OceanUsbSpectrometerTests
         spectrometer.TakeReferenceSpectrum();
         Spectra.Next(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Transmittance;
-        SpectrumData transmittance = take(spectrometer);
+        SpectrumData transmittance = Spectra.Take(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Absorbance;
-        SpectrumData absorbance = take(spectrometer);
+        SpectrumData absorbance = Spectra.Take(spectrometer);
         spectrometer.LampEnable = false;
         spectrometer.IntensityUnit = SpectrIntensityUnits.Transmittance;
-        SpectrumData lampOff = take(spectrometer);
+        SpectrumData lampOff = Spectra.Take(spectrometer);
         spectrometer.Close();
 
         Assert.InRange(first.Values[peak], 5500f, 7500f);
@@ -60,9 +54,9 @@ public class OceanUsbSpectrometerTests
         spectrometer.TakeDarkSpectrum();
         SpectrumData dark = Spectra.Next(spectrometer);
         spectrometer.ExposureTime = 0.02f;
-        SpectrumData raw = take(spectrometer);
+        SpectrumData raw = Spectra.Take(spectrometer);
         spectrometer.SubtractDark = true;
-        SpectrumData subtracted = take(spectrometer);
+        SpectrumData subtracted = Spectra.Take(spectrometer);
         spectrometer.Close();
 
         int peak = Spectra.Peak(raw);
@@ -74,10 +68,10 @@ public class OceanUsbSpectrometerTests
     {
         OceanUsbSpectrometer spectrometer = open();
         spectrometer.SubtractDark = true;
-        Assert.Equal("No dark spectrum available.", Assert.Throws<Exception>(() => take(spectrometer)).Message);
+        Assert.Equal("No dark spectrum available.", Assert.Throws<Exception>(() => Spectra.Take(spectrometer)).Message);
         spectrometer.SubtractDark = false;
         spectrometer.IntensityUnit = SpectrIntensityUnits.Transmittance;
-        Assert.Equal("No reference spectrum available.", Assert.Throws<Exception>(() => take(spectrometer)).Message);
+        Assert.Equal("No reference spectrum available.", Assert.Throws<Exception>(() => Spectra.Take(spectrometer)).Message);
         spectrometer.Close();
     }
 
@@ -87,7 +81,7 @@ public class OceanUsbSpectrometerTests
         OceanUsbSpectrometer spectrometer = open();
         spectrometer.ExposureTime = 0.3f;
         spectrometer.AutoExposure = true;
-        SpectrumData spectrum = take(spectrometer);
+        SpectrumData spectrum = Spectra.Take(spectrometer);
         spectrometer.Close();
 
         Assert.InRange(spectrum.ExposureTime, 0.05f, 0.2f);

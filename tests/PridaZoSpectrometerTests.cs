@@ -62,8 +62,7 @@ public class PridaZoSpectrometerTests
         SpectrumData first = Spectra.Next(spectrometer), second = Spectra.Next(spectrometer);
         Assert.Equal(SpectrStatus.Idle, spectrometer.GetStatus());
         spectrometer.ExposureTime = 0.02f;
-        spectrometer.StartExposure();
-        SpectrumData longer = Spectra.Next(spectrometer);
+        SpectrumData longer = Spectra.Take(spectrometer);
 
         Assert.Equal(0.01f, second.ExposureTime);
         Assert.Equal(2, second.Averaging);
@@ -112,8 +111,7 @@ public class PridaZoSpectrometerTests
 
         spectrometer.WriteCalibrSpectrum(PridaZoSpectrometer.CalibrSpectra.DarkSpectrum, null, 0);
         spectrometer.SubtractDark = true;
-        spectrometer.StartExposure();
-        Assert.Equal("Spectrum processing error: Dark spectrum missing", Assert.Throws<Exception>(() => Spectra.Next(spectrometer)).Message);
+        Assert.Equal("Spectrum processing error: Dark spectrum missing", Assert.Throws<Exception>(() => Spectra.Take(spectrometer)).Message);
         spectrometer.SubtractDark = false;
         spectrometer.Close();
     }
@@ -132,11 +130,9 @@ public class PridaZoSpectrometerTests
         Spectra.Next(spectrometer);
 
         spectrometer.IntensityUnit = SpectrIntensityUnits.Transmittance;
-        spectrometer.StartExposure();
-        SpectrumData transmittance = Spectra.Next(spectrometer);
+        SpectrumData transmittance = Spectra.Take(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Absorbance;
-        spectrometer.StartExposure();
-        SpectrumData absorbance = Spectra.Next(spectrometer);
+        SpectrumData absorbance = Spectra.Take(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Counts;
         spectrometer.SubtractDark = false;
         spectrometer.Close();

@@ -10,12 +10,6 @@ public class QseriesSpectrometerTests
         return spectrometer;
     }
 
-    static SpectrumData take(QseriesSpectrometer spectrometer)
-    {
-        spectrometer.StartExposure();
-        return Spectra.Next(spectrometer);
-    }
-
     [Fact]
     public void OlderDeviceTakesSpectraWithHostSideDarkAndReference()
     {
@@ -32,16 +26,16 @@ public class QseriesSpectrometerTests
         spectrometer.TakeReferenceSpectrum();
         Spectra.Next(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Transmittance;
-        SpectrumData transmittance = take(spectrometer);
+        SpectrumData transmittance = Spectra.Take(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Absorbance;
-        SpectrumData absorbance = take(spectrometer);
+        SpectrumData absorbance = Spectra.Take(spectrometer);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Counts;
 
         spectrometer.TakeDarkSpectrum();
         Spectra.Next(spectrometer);
         spectrometer.SubtractDark = true;
         spectrometer.ExposureTime = 0.02f;
-        SpectrumData subtracted = take(spectrometer);
+        SpectrumData subtracted = Spectra.Take(spectrometer);
         spectrometer.SubtractDark = false;
         spectrometer.Close();
 
@@ -59,10 +53,10 @@ public class QseriesSpectrometerTests
         QseriesSpectrometer spectrometer = open("Qmini");
         spectrometer.ExposureTime = 0.005f;
         spectrometer.SubtractDark = true;
-        Assert.Equal("No dark spectrum available.", Assert.Throws<Exception>(() => take(spectrometer)).Message);
+        Assert.Equal("No dark spectrum available.", Assert.Throws<Exception>(() => Spectra.Take(spectrometer)).Message);
         spectrometer.SubtractDark = false;
         spectrometer.IntensityUnit = SpectrIntensityUnits.Transmittance;
-        Assert.Equal("No reference spectrum available.", Assert.Throws<Exception>(() => take(spectrometer)).Message);
+        Assert.Equal("No reference spectrum available.", Assert.Throws<Exception>(() => Spectra.Take(spectrometer)).Message);
         spectrometer.IntensityUnit = SpectrIntensityUnits.Counts;
         Assert.Equal("Unknown command code.", Assert.Throws<Exception>(() => spectrometer.ReadInt(0x4006)).Message);
         Assert.Throws<NotImplementedException>(() => spectrometer.ReadUserData());
@@ -79,7 +73,7 @@ public class QseriesSpectrometerTests
         spectrometer.AutoExposure = true;
         SpectrumData spectrum = null;
         for (int i = 0; i < 4; i++)
-            spectrum = take(spectrometer);
+            spectrum = Spectra.Take(spectrometer);
         spectrometer.AutoExposure = false;
         spectrometer.Averaging = 1;
         spectrometer.Close();
@@ -101,7 +95,7 @@ public class QseriesSpectrometerTests
         spectrometer.TakeDarkSpectrum();
         Spectra.Next(spectrometer);
         spectrometer.SubtractDark = true;
-        SpectrumData subtracted = take(spectrometer);
+        SpectrumData subtracted = Spectra.Take(spectrometer);
         spectrometer.SubtractDark = false;
         spectrometer.WriteUserData(new byte[] { 1, 2, 3 });
         Assert.Equal(new byte[] { 1, 2, 3 }, spectrometer.ReadUserData());

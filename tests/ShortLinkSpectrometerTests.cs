@@ -31,8 +31,7 @@ public class ShortLinkSpectrometerTests
         Assert.Equal(SpectrStatus.Idle, spectrometer.GetStatus());
         spectrometer.ExposureTime = 0.02f;
         spectrometer.Averaging = 1;
-        spectrometer.StartExposure(1);
-        SpectrumData longer = Spectra.Next(spectrometer);
+        SpectrumData longer = Spectra.Take(spectrometer);
         spectrometer.Close();
 
         Assert.Equal((0.01f, 2, 2048), (second.ExposureTime, second.Averaging, second.PixelCount));
@@ -48,8 +47,7 @@ public class ShortLinkSpectrometerTests
         spectrometer.Open();
         Assert.Equal("Invalid command.", Assert.Throws<Exception>(() => spectrometer.ReadInt("XY?")).Message);
         Assert.Equal("Invalid value.", Assert.Throws<ArgumentException>(() => spectrometer.WriteInt("T=", 500)).Message);
-        spectrometer.StartExposure(1);
-        Assert.Equal("Checksum error in spectrum.", Assert.Throws<CommunicationException>(() => Spectra.Next(spectrometer)).Message);
+        Assert.Equal("Checksum error in spectrum.", Assert.Throws<CommunicationException>(() => Spectra.Take(spectrometer)).Message);
         spectrometer.Close();
     }
 }

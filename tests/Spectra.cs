@@ -16,5 +16,12 @@ static class Spectra
         return spectrometer.GetSpectrumData();
     }
 
+    /// <summary>Takes one spectrum.</summary>
+    public static SpectrumData Take(Spectrometer spectrometer)
+    {
+        spectrometer.StartExposure();
+        return Next(spectrometer);
+    }
+
     public static int Peak(SpectrumData spectrum) => Array.IndexOf(spectrum.Values, spectrum.Values.Max());
 }
