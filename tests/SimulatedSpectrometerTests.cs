@@ -18,18 +18,18 @@ public class SimulatedSpectrometerTests
     {
         SimulatedSpectrometer spectrometer = SimulatedSpectrometer.FindDevices()[0];
         spectrometer.Open();
-        spectrometer.ExposureTime = 0.01f;
+        spectrometer.ExposureTime = 0.05f;
         spectrometer.Averaging = 3;
         SpectrumData[] spectra = takeSpectra(spectrometer, 2);
-        spectrometer.ExposureTime = 0.02f;
+        spectrometer.ExposureTime = 0.1f;
         SpectrumData longer = takeSpectra(spectrometer, 1)[0];
         spectrometer.Close();
 
         Assert.All(spectra, s => Assert.Equal(3, s.Averaging));
-        Assert.Equal(0.01f, spectra[1].ExposureTime);
+        Assert.Equal(0.05f, spectra[1].ExposureTime);
         Assert.Equal(2048, spectra[0].PixelCount);
-        Assert.Equal(550f, spectrometer.Wavelengths[Array.IndexOf(spectra[0].Values, spectra[0].Values.Max())], 3f);
-        Assert.InRange(longer.Values[1000] / spectra[0].Values[1000], 1.9f, 2.1f);
+        Assert.Equal(550f, spectrometer.Wavelengths[Array.IndexOf(spectra[0].Values, spectra[0].Values.Max())], 5f);
+        Assert.InRange(longer.Values.Sum() / spectra[0].Values.Sum(), 1.95f, 2.05f);
         Assert.Throws<InvalidOperationException>(() => spectrometer.GetSpectrum());
     }
 

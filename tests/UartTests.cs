@@ -9,6 +9,7 @@ public class UartTests
     /// <summary>Starts the UART device stand-in on a pseudo-terminal linked as COM7 and stops it when done.</summary>
     static void withUartDevice(Action test)
     {
+        File.Delete("COM7");
         using Process device = Process.Start(Path.Combine(AppContext.BaseDirectory, "uart_device"), "COM7");
         try
         {
@@ -20,6 +21,7 @@ public class UartTests
         {
             device.Kill();
             device.WaitForExit();
+            File.Delete("COM7");
         }
     }
 
