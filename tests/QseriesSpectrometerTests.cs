@@ -10,6 +10,18 @@ public class QseriesSpectrometerTests
         return spectrometer;
     }
 
+    /// <summary>Takes spectra with auto exposure on and returns the last one.</summary>
+    static SpectrumData autoExposed(QseriesSpectrometer spectrometer, float autoExposureTime)
+    {
+        spectrometer.AutoExposureTime = autoExposureTime;
+        spectrometer.AutoExposure = true;
+        SpectrumData spectrum = null;
+        for (int i = 0; i < 4; i++)
+            spectrum = Spectra.Take(spectrometer);
+        spectrometer.AutoExposure = false;
+        return spectrum;
+    }
+
     [Fact]
     public void OlderDeviceTakesSpectraWithHostSideDarkAndReference()
     {
@@ -69,12 +81,7 @@ public class QseriesSpectrometerTests
         QseriesSpectrometer spectrometer = open("Qmini");
         spectrometer.ExposureTime = 0.005f;
         spectrometer.Averaging = 1;
-        spectrometer.AutoExposureTime = 0.2f;
-        spectrometer.AutoExposure = true;
-        SpectrumData spectrum = null;
-        for (int i = 0; i < 4; i++)
-            spectrum = Spectra.Take(spectrometer);
-        spectrometer.AutoExposure = false;
+        SpectrumData spectrum = autoExposed(spectrometer, 0.2f);
         spectrometer.Averaging = 1;
         spectrometer.Close();
 
@@ -97,6 +104,9 @@ public class QseriesSpectrometerTests
         spectrometer.SubtractDark = true;
         SpectrumData subtracted = Spectra.Take(spectrometer);
         spectrometer.SubtractDark = false;
+        spectrometer.ExposureTime = 0.01f;
+        SpectrumData adjusted = autoExposed(spectrometer, 0.15f);
+        Assert.Throws<ArgumentException>(() => spectrometer.ExposureTime = 75f);
         spectrometer.WriteUserData(new byte[] { 1, 2, 3 });
         Assert.Equal(new byte[] { 1, 2, 3 }, spectrometer.ReadUserData());
         Assert.Throws<InvalidOperationException>(() => spectrometer.ReadCalibrSpectrum(PridaZoSpectrometer.CalibrSpectra.OffsetSpectrum));
@@ -106,5 +116,7 @@ public class QseriesSpectrometerTests
         int peak = Spectra.Peak(spectrum);
         Assert.InRange(spectrum.Values[peak] - subtracted.Values[peak], 990f, 1060f);
         Assert.Equal(SpectrumData.ProcessingValues.DarkSpectrum_Subtracted, subtracted.AppliedProcessing);
+        Assert.InRange(adjusted.ExposureTime, 0.08f, 0.13f);
+        Assert.InRange(adjusted.LoadLevel, 0.7f, 0.9f);
     }
 }

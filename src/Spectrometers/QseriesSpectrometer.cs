@@ -112,7 +112,15 @@ namespace DeviceClasses
         public override bool AutoExposure
         {
             get { return autoExposure; }
-            set { autoExposure = value; }
+            set
+            {
+                if (devType == DeviceType.PridaZo)
+                {
+                    base.AutoExposure = value;
+                    return;
+                }
+                autoExposure = value;
+            }
         }
 
         public override float AutoExposureTime
@@ -120,6 +128,11 @@ namespace DeviceClasses
             get { return autoExposureTime; }
             set
             {
+                if (devType == DeviceType.PridaZo)
+                {
+                    base.AutoExposureTime = value;
+                    return;
+                }
                 if (value < minExposureTime || value > maxExposureTime)
                     throw new ArgumentOutOfRangeException("Invalid auto exposure time.");
                 autoExposureTime = value;
@@ -500,6 +513,8 @@ namespace DeviceClasses
 
         public override int SendReceiveMessage(byte[] sendMessage, byte[] replyBuffer)
         {
+            if (devType == DeviceType.PridaZo)
+                return base.SendReceiveMessage(sendMessage, replyBuffer);
             if (usb == null || !usb.IsOpen)
                 throw new Exception("Interface is closed.");
             usb.Write(sendMessage, sendMessage.Length);
