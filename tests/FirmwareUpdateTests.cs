@@ -20,6 +20,11 @@ public class FirmwareUpdateTests
         byte[] back = updater.ReadFirmware(flashStart, image.Length);
         Assert.Equal(3072, back.Length);
         Assert.Equal(image, back.Take(image.Length));
+        byte[] wholeBlocks = image.Take(4096 - 2500).Concat(image).ToArray();
+        updater.WriteFirmware(flashStart + 0x8000, wholeBlocks);
+        back = updater.ReadFirmware(flashStart + 0x8000, 5120);
+        Assert.Equal(wholeBlocks, back.Take(4096));
+        Assert.All(back.Skip(4096), b => Assert.Equal(0xFF, b));
         Assert.Equal(9, updater.CheckState()); // dfuUPLOAD_IDLE
         updater.JumpToApplication();
         Assert.False(updater.IsOpen);

@@ -249,7 +249,7 @@ namespace DeviceClasses
                 WaitForIdle();
 
                 TransferNumber++;
-            } while (BytesThisTransfer == transferSize);
+            } while (BytesThisTransfer == transferSize && TransferNumber * transferSize < Firmware.Length);
         }
 
         /// <summary>
