@@ -79,6 +79,8 @@ public class QseriesSpectrometerTests
     public void OlderDeviceAutoExposureSetsExposureTimeAndAveraging()
     {
         QseriesSpectrometer spectrometer = open("Qmini");
+        spectrometer.ExposureTime = 0.3f;
+        SpectrumData saturated = Spectra.Take(spectrometer);
         spectrometer.ExposureTime = 0.005f;
         spectrometer.Averaging = 1;
         SpectrumData spectrum = autoExposed(spectrometer, 0.2f);
@@ -88,6 +90,7 @@ public class QseriesSpectrometerTests
         Assert.InRange(spectrum.ExposureTime, 0.08f, 0.15f);
         Assert.InRange(spectrum.LoadLevel, 0.7f, 0.9f);
         Assert.Equal(2, spectrum.Averaging);
+        Assert.Equal(SpectrumData.ExposureSettingsValues.Saturated, saturated.ExposureSettings);
     }
 
     [Fact]

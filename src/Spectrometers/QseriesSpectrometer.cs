@@ -225,7 +225,7 @@ namespace DeviceClasses
                 spec.ExposureSettings |= SpectrumData.ExposureSettingsValues.DetInt_Set;
             if ((dev & 0x0002) != 0) // failed attempt to avoid saturation
                 spec.ExposureSettings |= SpectrumData.ExposureSettingsValues.Saturated;
-            if ((dev & 0x0003) != 0) // trying to maximize AD level
+            if ((dev & 0x0004) != 0) // trying to maximize AD level
                 spec.ExposureSettings |= SpectrumData.ExposureSettingsValues.DetInt_Optimizing;
             if ((dev & 0x400) != 0) // (temporarily) working in 16-bit ADC range
                 spec.ExposureSettings |= SpectrumData.ExposureSettingsValues.ADCOutputMode_Set | SpectrumData.ExposureSettingsValues.ADCOutputMode_16bit;
