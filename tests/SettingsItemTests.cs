@@ -23,6 +23,7 @@ public class SettingsItemTests
     [InlineData(SettingsDataType.Boolean, 1, 1, "false", false, null)]
     [InlineData(SettingsDataType.Hex, 0, 0xFFFF, "ff", true, "000000FF")]
     [InlineData(SettingsDataType.Hex, 0, 0xFF, "100", false, null)]
+    [InlineData(SettingsDataType.Hex, 1, 0, "ABCD", true, "0000ABCD")]
     [InlineData(SettingsDataType.String, 1, 0, "any text", true, "any text")]
     [InlineData(SettingsDataType.Date, 1, 0, "2026", false, null)]
     public void SetValueParsesAndChecksTheLimits(SettingsDataType type, int min, int max, string text, bool accepted, string value)

@@ -225,8 +225,11 @@ namespace DeviceClasses
 
                 case SettingsDataType.Hex:
                     bool rethex = int.TryParse(str, NumberStyles.HexNumber, null, out fb);
-                    if (((uint)fb < (uint)min) || ((uint)fb > (uint)max))
-                        rethex = false;
+                    if ((uint)max > (uint)min)
+                    {
+                        if (((uint)fb < (uint)min) || ((uint)fb > (uint)max))
+                            rethex = false;
+                    }
                     return rethex;
 
                 case SettingsDataType.String: // Not used at the moment. Type String will be checked in main SetValue()
