@@ -27,6 +27,7 @@ public class PridaZoSpectrometerTests
     [Fact]
     public void FindsOpensAndClosesTheSpectrometer()
     {
+        Assert.Single(new HashSet<Device>(PridaZoSpectrometer.FindDevices().Concat(PridaZoSpectrometer.FindDevices())));
         PridaZoSpectrometer spectrometer = open();
         Assert.Equal("PZ Spectrometer (s/n: PZ0101001)", spectrometer.ToString());
         Assert.Equal(new Version(4, 1, 2, 0), spectrometer.SoftwareVersion);

@@ -48,7 +48,7 @@ namespace DeviceClasses
 
 		public override int GetHashCode()
 		{
-			return base.GetHashCode();
+			return ToString().GetHashCode();
 		}
 
 	}
