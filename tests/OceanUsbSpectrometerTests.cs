@@ -76,6 +76,36 @@ public class OceanUsbSpectrometerTests
     }
 
     [Fact]
+    public void RestartingAnExposureStopsTheRunningOne()
+    {
+        OceanUsbSpectrometer spectrometer = open();
+        for (int i = 0; i < 20; i++)
+        {
+            spectrometer.StartExposure(-1);
+            Spectra.Next(spectrometer);
+            spectrometer.StartExposure(1);
+            Spectra.Next(spectrometer);
+            Assert.Equal(SpectrStatus.Idle, spectrometer.GetStatus());
+        }
+        spectrometer.Close();
+    }
+
+    [Fact]
+    public void LampSwitchesWhileSpectraAreTaken()
+    {
+        OceanUsbSpectrometer spectrometer = open();
+        spectrometer.ExposureTime = spectrometer.MinExposureTime;
+        spectrometer.StartExposure(-1);
+        for (DateTime end = DateTime.Now.AddSeconds(1); DateTime.Now < end; )
+            spectrometer.LampEnable = !spectrometer.LampEnable;
+        spectrometer.LampEnable = true;
+        spectrometer.ExposureTime = 0.01f;
+        SpectrumData spectrum = Spectra.Take(spectrometer);
+        spectrometer.Close();
+        Assert.InRange(spectrum.Values[Spectra.Peak(spectrum)], 5500f, 7500f);
+    }
+
+    [Fact]
     public void AutoExposureRecoversFromASaturatedSpectrum()
     {
         OceanUsbSpectrometer spectrometer = open();

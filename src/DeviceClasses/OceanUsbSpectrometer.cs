@@ -147,9 +147,14 @@ namespace DeviceClasses
                 }
 
                 usb.Open();
-                serialNumber = ReadString(Cmd.QueryInformation, 0);
-
-                usb.Close();
+                try
+                {
+                    serialNumber = ReadString(Cmd.QueryInformation, 0);
+                }
+                finally
+                {
+                    usb.Close();
+                }
             }
         }
 
@@ -381,14 +386,14 @@ namespace DeviceClasses
                 spdQueue.Clear();
                 numSpectraRemaining = NumSpectra;
             }
-            cts = new CancellationTokenSource();
+            CancellationTokenSource source = cts = new CancellationTokenSource();
             Task.Run(() =>
             {
                 while (numSpectraRemaining != 0)
                 {
                     try
                     {
-                        SpectrumData spd = takeSpectrum(cts.Token);
+                        SpectrumData spd = takeSpectrum(source.Token);
                         if (spd == null)
                         {
                             break;
@@ -407,7 +412,7 @@ namespace DeviceClasses
                         numSpectraRemaining = 0;
                     }
                 }
-                cts = null;
+                Interlocked.CompareExchange(ref cts, null, source);
             });
         }
 
@@ -446,17 +451,11 @@ namespace DeviceClasses
                 // Read data from both endpoints:
                 if (numBytesEP6 > 0)
                 {
-                    int count;
-                    do
-                    {
-                        count = usb.TryRead(specBufferEP6, numBytesEP6, inPipe6);
-                    } while (count != numBytesEP6);
+                    if (usb.TryRead(specBufferEP6, numBytesEP6, inPipe6) != numBytesEP6)
+                        throw new CommunicationException("Read spectrum failed (EP6).");
                 }
-                int readcount;
-                do
-                {
-                    readcount = usb.TryRead(specBufferEP2, numBytesEP2, inPipe2);
-                } while (readcount != numBytesEP2);
+                if (usb.TryRead(specBufferEP2, numBytesEP2, inPipe2) != numBytesEP2)
+                    throw new CommunicationException("Read spectrum failed (EP2).");
 
                 // read the sync packet
                 if (usb.TryRead(specBufferSyncPacket, 1, inPipe2) != 1)
@@ -491,9 +490,10 @@ namespace DeviceClasses
 
         public override void CancelExposure()
         {
-            if (cts != null)
+            CancellationTokenSource source = cts;
+            if (source != null)
             {
-                cts.Cancel();
+                source.Cancel();
                 lock (usb)
                 {
                     // wait until consumer initiates a new exposure
@@ -553,64 +553,85 @@ namespace DeviceClasses
 
         private void Write(Cmd cmd)
         {
-            buffer[0] = (byte)cmd;
-            sendReceiveCommand(1, false);
+            lock (usb)
+            {
+                buffer[0] = (byte)cmd;
+                sendReceiveCommand(1, false);
+            }
         }
         private void Write(Cmd cmd, UInt32 val)
         {
-            buffer[0] = (byte)cmd;
-            toBuffer(val, 1);
-            sendReceiveCommand(5, false);
+            lock (usb)
+            {
+                buffer[0] = (byte)cmd;
+                toBuffer(val, 1);
+                sendReceiveCommand(5, false);
+            }
         }
         private void Write(Cmd cmd, UInt16 val)
         {
-            buffer[0] = (byte)cmd;
-            buffer[1] = (byte)(val);
-            buffer[2] = (byte)(val >> 8);
-            sendReceiveCommand(3, false);
+            lock (usb)
+            {
+                buffer[0] = (byte)cmd;
+                buffer[1] = (byte)(val);
+                buffer[2] = (byte)(val >> 8);
+                sendReceiveCommand(3, false);
+            }
         }
         private byte[] ReadBytes(Cmd cmd)
         {
-            buffer[0] = (byte)cmd;
-            int count = sendReceiveCommand(1, true);
-            byte[] res = new byte[count];
-            Array.Copy(buffer, res, count);
-            return res;
+            lock (usb)
+            {
+                buffer[0] = (byte)cmd;
+                int count = sendReceiveCommand(1, true);
+                byte[] res = new byte[count];
+                Array.Copy(buffer, res, count);
+                return res;
+            }
         }
         private byte[] ReadBytes(Cmd cmd, byte index)
         {
-            buffer[0] = (byte)cmd;
-            toBuffer(index, 1);
-            int count = sendReceiveCommand(2, true);
-            byte[] res = new byte[count];
-            Array.Copy(buffer, res, count);
-            return res;
+            lock (usb)
+            {
+                buffer[0] = (byte)cmd;
+                toBuffer(index, 1);
+                int count = sendReceiveCommand(2, true);
+                byte[] res = new byte[count];
+                Array.Copy(buffer, res, count);
+                return res;
+            }
         }
         private string ReadString(Cmd cmd, byte index)
         {
-            buffer[0] = (byte)cmd;
-            toBuffer((byte)index, 1);
-            int count = sendReceiveCommand(2, true);
-            int n = 2;
-            while (n < count)
+            lock (usb)
             {
-                if (buffer[n] == 0) { break; }
-                n++;
+                buffer[0] = (byte)cmd;
+                toBuffer((byte)index, 1);
+                int count = sendReceiveCommand(2, true);
+                int n = 2;
+                while (n < count)
+                {
+                    if (buffer[n] == 0) { break; }
+                    n++;
+                }
+                return Encoding.ASCII.GetString(buffer, 2, n - 2);
             }
-            return Encoding.ASCII.GetString(buffer, 2, n - 2);
         }
         private void WriteString(Cmd cmd, byte index, string value)
         {
-            buffer[0] = (byte)cmd;
-            toBuffer((byte)index, 1);
-            for (int i = 0; i < 15; i++)
+            lock (usb)
             {
-                if (i >= value.Length)
-                    buffer[i + 2] = 0;
-                else
-                    buffer[i + 2] = (byte)value[i];
+                buffer[0] = (byte)cmd;
+                toBuffer((byte)index, 1);
+                for (int i = 0; i < 15; i++)
+                {
+                    if (i >= value.Length)
+                        buffer[i + 2] = 0;
+                    else
+                        buffer[i + 2] = (byte)value[i];
+                }
+                sendReceiveCommand(17, false);
             }
-            sendReceiveCommand(17, false);
             Thread.Sleep(100); // experimental: delay 100 ms after writing a string to the device
         }
         private void toBuffer(uint val, int position)
