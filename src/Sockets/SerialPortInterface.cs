@@ -123,15 +123,17 @@ namespace DeviceClasses
         {
             if (lastError == 0)
                 return;
-            if ((lastError & SerialError.Frame) != 0)
+            SerialError error = lastError;
+            lastError = 0;
+            if ((error & SerialError.Frame) != 0)
                 throw new CommunicationException("Serial port framing error.");
-            else if ((lastError & SerialError.Overrun) != 0)
+            else if ((error & SerialError.Overrun) != 0)
                 throw new CommunicationException("Serial port character buffer overrrun.");
-            else if ((lastError & SerialError.RXOver) != 0)
+            else if ((error & SerialError.RXOver) != 0)
                 throw new CommunicationException("Serial port input buffer overflow.");
-            else if ((lastError & SerialError.RXParity) != 0)
+            else if ((error & SerialError.RXParity) != 0)
                 throw new CommunicationException("Serial port parity error.");
-            else if ((lastError & SerialError.TXFull) != 0)
+            else if ((error & SerialError.TXFull) != 0)
                 throw new CommunicationException("Serial port output buffer full.");
             throw new CommunicationException("Unknown serial port error.");
         }
