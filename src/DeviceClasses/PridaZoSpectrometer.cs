@@ -684,10 +684,10 @@ namespace DeviceClasses
 
         public string ReadString(int cmd)
         {
-            SendReceiveMessage(new byte[] { (byte)cmd, (byte)(cmd >> 8), 0, 0 }, replyBuffer);
-            int nullOffset = Array.IndexOf<byte>(replyBuffer, 0x00, 4);
+            int count = SendReceiveMessage(new byte[] { (byte)cmd, (byte)(cmd >> 8), 0, 0 }, replyBuffer);
+            int nullOffset = Array.IndexOf<byte>(replyBuffer, 0x00, 4, count - 4);
             if (nullOffset < 0)
-                nullOffset = replyBuffer.Length;
+                nullOffset = count;
             return System.Text.Encoding.ASCII.GetString(replyBuffer, 4, nullOffset - 4);
         }
         public int ReadInt(int cmd)

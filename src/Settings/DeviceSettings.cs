@@ -132,7 +132,7 @@ namespace DeviceClasses
                         {
                             int j = Array.IndexOf(buf, (byte)0, pos);
                             if (j < 0)
-                                pos = buf.Length;
+                                j = buf.Length;
                             items[i].Value = Encoding.ASCII.GetString(buf, pos, j - pos);
                             pos = j + 1;
                         }
@@ -187,7 +187,7 @@ namespace DeviceClasses
                 {
                     int j = Array.IndexOf(buf, (byte)0, pos);
                     if (j < 0)
-                        pos = buf.Length;
+                        j = buf.Length;
                     ret[i] = Encoding.ASCII.GetString(buf, pos, j - pos);
                     pos = j + 1;
                 }

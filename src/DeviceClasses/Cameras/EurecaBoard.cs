@@ -183,7 +183,7 @@ namespace DeviceClasses
                 int us_dark_pre = e9u_LSMD_get_reg16(0, e9u_LSMD_CH0_DARK_PRE, 1, e9u_LSMD_RX);
 
                 uint frameTime_us = e9u_LSMD_minimum_frame(0);
-                uint exposureTime_us = e9u_LSMD_minimum_frame(0);
+                uint exposureTime_us = e9u_LSMD_minimum_exposure(0);
                 uint triggerDelay_us = 0;
                 uint ch0Control = 5777;
                 uint globalControl = 1793;

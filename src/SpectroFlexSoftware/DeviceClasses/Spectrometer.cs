@@ -545,11 +545,11 @@ namespace DeviceClasses
 		/// <returns>null terminated string form device.</returns>
 		public string ReadString(string cmd)
 		{
-			sendReceiveMessage(cmd, replyBuffer);
-			int i = Array.IndexOf<byte>(replyBuffer, 0, 4);
+			int count = sendReceiveMessage(cmd, replyBuffer);
+			int i = Array.IndexOf<byte>(replyBuffer, 0, 4, count - 4);
 			if (i < 0)
 			{
-				i = replyBuffer.Length;
+				i = count;
 			}
 			return System.Text.Encoding.ASCII.GetString(replyBuffer, 4, i-4);
 		}

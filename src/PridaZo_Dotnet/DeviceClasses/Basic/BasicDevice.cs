@@ -80,10 +80,10 @@ namespace DeviceClasses
 
 		public string ReadString(int commandCode)
 		{
-			SendReceiveMessage(new byte[] { (byte)commandCode, (byte)(commandCode >> 8), 0, 0 }, replyBuffer);
-			int end = Array.IndexOf(replyBuffer, (byte)0, 4);
+			int count = SendReceiveMessage(new byte[] { (byte)commandCode, (byte)(commandCode >> 8), 0, 0 }, replyBuffer);
+			int end = Array.IndexOf(replyBuffer, (byte)0, 4, count - 4);
 			if (end < 0)
-				end = replyBuffer.Length;
+				end = count;
 
 			return System.Text.Encoding.ASCII.GetString(replyBuffer, 4, end - 4);
 
