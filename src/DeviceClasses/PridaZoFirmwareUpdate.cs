@@ -191,7 +191,7 @@ namespace DeviceClasses
             byte[] br = new byte[transferSize * NumTransfers];
             for (int i = 0; i < NumTransfers; i++)
             {
-                usb.ControlTransfer(0b10100001, 2, (ushort)(i + 2), this.iface, transferSize, ref this.buffer);
+                usb.ControlTransfer((byte)DfuClassRequestType.DFU_UPLOAD, (byte)DfuClassRequest.DFU_UPLOAD, (ushort)(i + 2), this.iface, transferSize, ref this.buffer);
                 Buffer.BlockCopy(this.buffer, 0, br, transferSize * i, transferSize);
             }
             WaitForIdle();
@@ -210,11 +210,11 @@ namespace DeviceClasses
 
             // Send mass erase command.
             this.buffer[0] = 0x41;
-            usb.ControlTransfer(0b00100001, 1, 0, this.iface, 1, ref this.buffer);
+            usb.ControlTransfer((byte)DfuClassRequestType.DFU_DNLOAD, (byte)DfuClassRequest.DFU_DNLOAD, 0, this.iface, 1, ref this.buffer);
             Stopwatch sw = Stopwatch.StartNew();
 
             // Check state. We may get stalled packet error right away. Ignore it.
-            usb.ControlTransferIgnoreErrors(0b10100001, 3, 0, this.iface, 6, ref this.buffer);
+            usb.ControlTransferIgnoreErrors((byte)DfuClassRequestType.DFU_GETSTATUS, (byte)DfuClassRequest.DFU_GETSTATUS, 0, this.iface, 6, ref this.buffer);
 
             WaitForIdle();
         }
@@ -245,7 +245,7 @@ namespace DeviceClasses
                 Buffer.BlockCopy(Firmware, NextByteToTransfer, this.buffer, 0, BytesThisTransfer);
 
                 // Write it to the device.
-                usb.ControlTransfer(0b00100001, 1, (ushort)(TransferNumber + 2), this.iface, transferSize, ref this.buffer);
+                usb.ControlTransfer((byte)DfuClassRequestType.DFU_DNLOAD, (byte)DfuClassRequest.DFU_DNLOAD, (ushort)(TransferNumber + 2), this.iface, transferSize, ref this.buffer);
                 WaitForIdle();
 
                 TransferNumber++;
@@ -259,17 +259,17 @@ namespace DeviceClasses
         {
             ResetState();
 
-            usb.ControlTransfer(0b00100001, 1, 0, this.iface, 0, ref this.buffer);
+            usb.ControlTransfer((byte)DfuClassRequestType.DFU_DNLOAD, (byte)DfuClassRequest.DFU_DNLOAD, 0, this.iface, 0, ref this.buffer);
 
             // Call NoDataControlRequest. It stalls, which throws exception. Ignore it.
-            usb.ControlTransferIgnoreErrors(0b10100001, 3, 0, this.iface, 6, ref this.buffer);
+            usb.ControlTransferIgnoreErrors((byte)DfuClassRequestType.DFU_GETSTATUS, (byte)DfuClassRequest.DFU_GETSTATUS, 0, this.iface, 6, ref this.buffer);
 
             usb.Close();
         }
 
         public int CheckState()
         {
-            usb.ControlTransfer(0b10100001, 3, 0, this.iface, 6, ref this.buffer);
+            usb.ControlTransfer((byte)DfuClassRequestType.DFU_GETSTATUS, (byte)DfuClassRequest.DFU_GETSTATUS, 0, this.iface, 6, ref this.buffer);
 
             int Status = this.buffer[0];
             int PollTimeout = this.buffer[1] | (this.buffer[2] << 8) | (this.buffer[3] << 16);
@@ -280,7 +280,7 @@ namespace DeviceClasses
             if (Status != (int)DfuDeviceStatus.OK)
             {
                 // Bring to IDLE state.
-                usb.ControlTransfer(0b00100001, 4, 0, this.iface, 0, ref this.buffer);
+                usb.ControlTransfer((byte)DfuClassRequestType.DFU_CLRSTATUS, (byte)DfuClassRequest.DFU_CLRSTATUS, 0, this.iface, 0, ref this.buffer);
                 throw new Exception("Error " + ((DfuDeviceStatus)Status).ToString() + " reported from device.");
             }
 
@@ -319,13 +319,13 @@ namespace DeviceClasses
             this.buffer[2] = (byte)(pointer >> 8);
             this.buffer[3] = (byte)(pointer >> 16);
             this.buffer[4] = (byte)(pointer >> 24);
-            usb.ControlTransfer(0b00100001, 1, 0, this.iface, 5, ref this.buffer);
+            usb.ControlTransfer((byte)DfuClassRequestType.DFU_DNLOAD, (byte)DfuClassRequest.DFU_DNLOAD, 0, this.iface, 5, ref this.buffer);
             WaitForIdle();
         }
 
         private void ResetState()
         {
-            usb.ControlTransfer(0b00100001, 6, 0, this.iface, 0, ref this.buffer);
+            usb.ControlTransfer((byte)DfuClassRequestType.DFU_ABORT, (byte)DfuClassRequest.DFU_ABORT, 0, this.iface, 0, ref this.buffer);
         }
     }
 }

@@ -93,7 +93,7 @@ namespace DeviceClasses
                 items[i].Type = types[i];
                 if (items[i].Unit == "degreeC" || items[i].Unit == "degC")
                     items[i].Unit = "°C"; // convert string
-                if (items[i].Type == 6 && items[i].Unit == "")
+                if (items[i].Type == (int)SettingsDataType.Hex && items[i].Unit == "")
                     items[i].Unit = "hex"; // enforce unit for hex types
                 if (type == DeviceSettingsType.DeviceProperties && items[i].Name == "SoftwareVersion")
                     items[i].IsReadOnly = true;
@@ -105,7 +105,7 @@ namespace DeviceClasses
                 int[] defaults = ReadAllIntegersAtOnce(0x0400);
 
                 for (int i = 0; i < n; i++)
-                    if (items[i].Type != 4)
+                    if (items[i].Type != (int)SettingsDataType.String)
                         items[i].SetMinMaxDefFromFourBytes(minimums[i], maximums[i], defaults[i]);
             }
             else // device will not change type but this setting corrects cublicallyformat
@@ -128,7 +128,7 @@ namespace DeviceClasses
                     int pos = 4;
                     for (int i = 0; i < items.Length; i++)
                     {
-                        if (items[i].Type == 4)
+                        if (items[i].Type == (int)SettingsDataType.String)
                         {
                             int j = Array.IndexOf(buf, (byte)0, pos);
                             if (j < 0)
@@ -160,7 +160,7 @@ namespace DeviceClasses
                         continue;
                     try
                     {
-                        if (items[i].Type == 4)
+                        if (items[i].Type == (int)SettingsDataType.String)
                             items[i].Value = device.ReadString(commandType | 0 | i);
                         else
                             items[i].SetValueFromFourByte(device.ReadInt(commandType | 0 | i));
@@ -246,7 +246,7 @@ namespace DeviceClasses
                     }
                     else // conventional device settings
                     {
-                        if (items[i].Type == 4)
+                        if (items[i].Type == (int)SettingsDataType.String)
                         {
                             string s = items[i].Value;
                             if (s.Length > 32) s = s.Substring(0, 32);

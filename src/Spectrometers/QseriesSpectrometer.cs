@@ -61,28 +61,27 @@ namespace DeviceClasses
             try
             {
                 Write(0);
-                softwareVersion = ReadVersion(0x2005);
-                pixelCount = ReadInt(0x2007);
+                softwareVersion = ReadVersion((int)Cmd.GetSoftwareVersion);
+                pixelCount = ReadInt((int)Cmd.GetPixelCount);
 
                 wavelengths = new float[PixelCount];
-                int num = ReadBulk(0x4001); // all pixel wavelengths at once
-                num /= 4;
+                ReadBulk((int)Cmd.GetWavelengths); // all pixel wavelengths at once
                 for (int i = 0; i < pixelCount; i++)
                     wavelengths[i] = BitConverter.ToSingle(replyBuffer, i * 4 + 4);
 
-                minExposureTime = ReadInt(0x1200) * 1e-6f;
-                maxExposureTime = (float)Math.Floor(ReadInt(0x1300) * 1e-6f);
-                exposureTime = ReadInt(0x1000) * 1e-6f;
+                minExposureTime = ReadInt((int)Cmd.GetMinExposureTime) * 1e-6f;
+                maxExposureTime = (float)Math.Floor(ReadInt((int)Cmd.GetMaxExposureTime) * 1e-6f);
+                exposureTime = ReadInt((int)Cmd.GetExposureTime) * 1e-6f;
 
-                maxAveraging = ReadInt(0x1301);
-                averaging = ReadInt(0x1001);
+                maxAveraging = ReadInt((int)Cmd.GetMaxAveraging);
+                averaging = ReadInt((int)Cmd.GetAveraging);
 
                 numSpectraRemaining = 0;
 
                 if (devType == DeviceType.PridaZo)
                 {
-                    subtractDark = ReadInt(0x100E) != 0;
-                    intensityUnit = (SpectrIntensityUnits)ReadInt(0x100F);
+                    subtractDark = ReadInt((int)Cmd2.GetSubtractDark) != 0;
+                    intensityUnit = (SpectrIntensityUnits)ReadInt((int)Cmd2.GetIntensityUnit);
                 }
                 else
                 {
@@ -150,7 +149,7 @@ namespace DeviceClasses
             }
             exposureType = ExposureTypes.Normal;
             // write Timing:StartExposure to random device for syncronization
-            WriteInt(4, 1);
+            WriteInt((int)Cmd.StartExposure, 1);
             numSpectraRemaining = NumSpectra;
         }
 
@@ -162,7 +161,7 @@ namespace DeviceClasses
                 return;
             }
             exposureType = ExposureTypes.DarkSpectrum;
-            WriteInt(4, 1);
+            WriteInt((int)Cmd.StartExposure, 1);
             numSpectraRemaining = 1;
         }
 
@@ -174,14 +173,14 @@ namespace DeviceClasses
                 return;
             }
             exposureType = ExposureTypes.ReferenceSpectrum;
-            WriteInt(4, 1);
+            WriteInt((int)Cmd.StartExposure, 1);
             numSpectraRemaining = 1;
         }
 
 
         public override void CancelExposure()
         {
-            Write(5);
+            Write((int)Cmd.CancelExposure);
             numSpectraRemaining = 0;
         }
 
@@ -200,7 +199,7 @@ namespace DeviceClasses
         {
             if (devType == DeviceType.PridaZo)
                 return base.GetSpectrumData();
-            int num = ReadBulk(0x4000);
+            int num = ReadBulk((int)Cmd.GetSpectrum);
 
             if (num != 52 + pixelCount * 4)
                 throw new Exception("Unexpected number of bytes " + num.ToString() + " in received spectrum.");
@@ -273,7 +272,7 @@ namespace DeviceClasses
                     data[i] *= 6.5535f;
 
             uint ds = BitConverter.ToUInt32(replyBuffer, 12); // device time
-            spec.TimeStamp = DateTime.Now + TimeSpan.FromMilliseconds((int)(ds - ReadInt(0x3003)));
+            spec.TimeStamp = DateTime.Now + TimeSpan.FromMilliseconds((int)(ds - ReadInt((int)Cmd.GetSysTick)));
 
             if (exposureType == ExposureTypes.DarkSpectrum)
             {
@@ -376,7 +375,7 @@ namespace DeviceClasses
             if (numSpectraRemaining > 0)
                 numSpectraRemaining--;
             if (numSpectraRemaining != 0)
-                WriteInt(0x4, 1); // to ensure that no exposure is lost
+                WriteInt((int)Cmd.StartExposure, 1); // to ensure that no exposure is lost
 
             return spec;
         }
@@ -385,7 +384,7 @@ namespace DeviceClasses
         {
             if (devType == DeviceType.PridaZo)
             {
-                if (index == 0)
+                if (index == CalibrSpectra.OffsetSpectrum)
                     throw new InvalidOperationException("Not available in NioLink protocol mode.");
                 return base.ReadCalibrSpectrum(index);
             }

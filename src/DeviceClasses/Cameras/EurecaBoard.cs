@@ -185,8 +185,8 @@ namespace DeviceClasses
                 uint frameTime_us = e9u_LSMD_minimum_frame(0);
                 uint exposureTime_us = e9u_LSMD_minimum_exposure(0);
                 uint triggerDelay_us = 0;
-                uint ch0Control = 5777;
-                uint globalControl = 1793;
+                uint ch0Control = e9u_LSMD_C0C_DEFAULT;
+                uint globalControl = e9u_LSMD_GC_DEFAULT;
 
                 if ((
                     errors | e9u_LSMD_set_reg(0, e9u_LSMD_CH0_FRAME_TIME, frameTime_us) | //CH0 frame time
