@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
@@ -190,8 +189,8 @@ namespace DeviceClasses
                     nonlinCoeff[i] = float.Parse(ReadString(Cmd.QueryInformation, (byte)(i + 6)), System.Globalization.NumberFormatInfo.InvariantInfo);
                 }
 
-                int len = ReadString(Cmd.QueryInformation, 15).Length;
-                len = ReadString(Cmd.QueryInformation, 16).Length;
+                ReadString(Cmd.QueryInformation, 15);
+                ReadString(Cmd.QueryInformation, 16);
 
                 // Read the spectrometer/pixel status
                 Write(Cmd.DetectPlugIns);
@@ -214,12 +213,11 @@ namespace DeviceClasses
                     triggerMode = stats[7];
                     packetsPerSpectrum = stats[9];
                     usbHighSpeed = (stats[14] == 128);
-                    byte[] buffer;
-                    buffer = ReadBytes(Cmd.QueryInformation, 17);
+                    byte[] buffer = ReadBytes(Cmd.QueryInformation, 17);
                     saturationLevel = (buffer[6] + 256 * buffer[7]);
 
-                    buffer = ReadBytes(Cmd.ReadRegisterInformation, 0);
-                    buffer = ReadBytes(Cmd.ReadRegisterInformation, 4);
+                    ReadBytes(Cmd.ReadRegisterInformation, 0);
+                    ReadBytes(Cmd.ReadRegisterInformation, 4);
                 }
                 exposureTimeInDevice = exposureTime;
 
@@ -322,8 +320,8 @@ namespace DeviceClasses
         {
             get
             {
-                string len = ReadString(Cmd.QueryInformation, 15);
-                len = ReadString(Cmd.QueryInformation, 16);
+                ReadString(Cmd.QueryInformation, 15);
+                ReadString(Cmd.QueryInformation, 16);
                 return "Stray light constant: " + ReadString(Cmd.QueryInformation, 5) + Environment.NewLine +
                     "...";
             }
@@ -440,11 +438,8 @@ namespace DeviceClasses
             // The "Getting Spectra" section of the protocol says:
             // "The data from the spectrometer is returned on endpoint(s) 6 (high speed only) and 2, depending on the specific spectrometer. The number of bytes read from each endpoint depends on the bulk transfer size configured by Set Buffering (2, 3) and the number of packets indicated by the number of spectra packets register."
 
-            int i = 0;
-            Stopwatch sw;
             lock (usb)
             {
-                sw = Stopwatch.StartNew();
                 // Tell the spectrometer to sample:
                 buffer[0] = (byte)Cmd.RequestSpectra;
                 usb.Write(this.buffer, 1);
@@ -462,12 +457,10 @@ namespace DeviceClasses
                     throw new CommunicationException("Read spectrum failed (Sync Packet).");
                 if (specBufferSyncPacket[0] != 0x69)
                     throw new CommunicationException("Read spectrum failed (Sync Packet value).");
-
-                float t10 = sw.ElapsedMilliseconds * 0.001f;
             }
 
             // Convert data to rawspecbuffer format for calling class
-            i = 0;
+            int i = 0;
             if (devType == DeviceType.USB2000)
             {
                 for (int p0 = 0; p0 < numBytesEP2; p0 += 128)
@@ -606,7 +599,7 @@ namespace DeviceClasses
             lock (usb)
             {
                 buffer[0] = (byte)cmd;
-                toBuffer((byte)index, 1);
+                toBuffer(index, 1);
                 int count = sendReceiveCommand(2, true);
                 int n = 2;
                 while (n < count)
@@ -622,7 +615,7 @@ namespace DeviceClasses
             lock (usb)
             {
                 buffer[0] = (byte)cmd;
-                toBuffer((byte)index, 1);
+                toBuffer(index, 1);
                 for (int i = 0; i < 15; i++)
                 {
                     if (i >= value.Length)

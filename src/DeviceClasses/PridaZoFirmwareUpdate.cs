@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 
 namespace DeviceClasses
@@ -211,7 +210,6 @@ namespace DeviceClasses
             // Send mass erase command.
             this.buffer[0] = 0x41;
             usb.ControlTransfer((byte)DfuClassRequestType.DFU_DNLOAD, (byte)DfuClassRequest.DFU_DNLOAD, 0, this.iface, 1, ref this.buffer);
-            Stopwatch sw = Stopwatch.StartNew();
 
             // Check state. We may get stalled packet error right away. Ignore it.
             usb.ControlTransferIgnoreErrors((byte)DfuClassRequestType.DFU_GETSTATUS, (byte)DfuClassRequest.DFU_GETSTATUS, 0, this.iface, 6, ref this.buffer);

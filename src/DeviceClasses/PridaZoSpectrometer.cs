@@ -172,8 +172,7 @@ namespace DeviceClasses
                 }
             }
 
-            PridaZoSpectrometer[] devices = foundDevices.ToArray();
-            return devices;
+            return foundDevices.ToArray();
         }
 
         public PridaZoSpectrometer(string devicePath)

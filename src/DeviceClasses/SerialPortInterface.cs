@@ -12,9 +12,8 @@ namespace DeviceClasses
         private bool useNewLine;
 
         public static string[] FindInterfaces()
-        {           
-            string[] connectedComPorts = SerialPort.GetPortNames();
-            return connectedComPorts;
+        {
+            return SerialPort.GetPortNames();
         }
 
 

@@ -63,7 +63,7 @@ namespace DeviceClasses
             //Eventually do not use newer features on older devices
             if (Device.GetType() == typeof(QseriesSpectrometer))
             {
-                Version dver = ((PridaZoSpectrometer)(object)Device).SoftwareVersion;
+                Version dver = ((PridaZoSpectrometer)Device).SoftwareVersion;
                 if (dver < new Version(4, 0, 0, 0) && type != DeviceSettingsType.Parameters)
                     canReadMinMaxDef = false;
                 if (dver < new Version(4, 0, 0, 0))

@@ -347,9 +347,6 @@ namespace DeviceClasses
                 int ch0_response = e9u_LSMD_read_camera(0);
                 for (; ; )
                 {
-                    const int e9u_LSMD_DATA_CH0 = 240;
-                    const int e9u_LSMD_STAY_ALIVE = 255;
-
                     if (ch0_response == -1)
                         throw new Exception("e9u_LSMD: Read Camera failed.");
                     else if (ch0_response != e9u_LSMD_DATA_CH0 &&

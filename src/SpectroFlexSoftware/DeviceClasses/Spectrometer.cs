@@ -563,7 +563,7 @@ namespace DeviceClasses
 		public int ReadInt(string cmd)
 		{
 			sendReceiveMessage(cmd, replyBuffer);
-			return (int)System.BitConverter.ToInt32(replyBuffer, 4);
+			return BitConverter.ToInt32(replyBuffer, 4);
 		}
 
 		private int ReadBulk(string cmd)

@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Threading;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -141,7 +140,6 @@ namespace DeviceClasses
 		protected SpectrumData takeSpectrum(CancellationToken cancel)
 		{
 			SpectrumData spd = null;
-			Stopwatch sw = Stopwatch.StartNew();
 			bool avgComplete;
 			do
 			{
