@@ -130,11 +130,11 @@ namespace DeviceClasses
             /// <summary>
             /// Get one of the calibration spectra depending on the value sent in the Param field.
             /// </summary>
-            GetOffsetSpectrum = 0x4006, // Plus 'CalibrSpectra' value.
+            GetCalibrSpectrum = 0x4006, // Plus 'CalibrSpectra' value.
             /// <summary>
             /// Set one of the calibration spectra in the device. One of the possible values in the 'CalibrSpectra' enumeration is provided for the command.
             /// </summary>
-            SetOffsetSpectrum = 0x4106, // Plus 'CalibrSpectra' value
+            SetCalibrSpectrum = 0x4106, // Plus 'CalibrSpectra' value
 
             /// <summary>
             /// This command is send to check the interface stability. It is an integrity check command. The command
@@ -532,7 +532,7 @@ namespace DeviceClasses
         {
             if (softwareVersion < minFirmwareCalibrSpectra)
                 throw new Exception("Not currently supported by the device. Please update the firmware.");
-            int len = ReadBulk((int)Cmd2.GetOffsetSpectrum + (int)index);
+            int len = ReadBulk((int)Cmd2.GetCalibrSpectrum + (int)index);
             if (len == 4)
                 return null;
             return ConvertSpectrumFromDevice(replyBuffer, len);
@@ -558,11 +558,11 @@ namespace DeviceClasses
             // Overwriting calibration spectra is not possible without passcode.
             if (index == CalibrSpectra.OffsetSpectrum || index == CalibrSpectra.FactoryDark || index == CalibrSpectra.FactorySensCal)
             {
-                WriteBulk((int)Cmd2.SetOffsetSpectrum + (int)index, passcode, data);
+                WriteBulk((int)Cmd2.SetCalibrSpectrum + (int)index, passcode, data);
             }
             else
             {
-                WriteBulk((int)Cmd2.SetOffsetSpectrum + (int)index, data);
+                WriteBulk((int)Cmd2.SetCalibrSpectrum + (int)index, data);
             }
         }
 
