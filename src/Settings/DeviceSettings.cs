@@ -108,7 +108,7 @@ namespace DeviceClasses
                     if (items[i].Type != (int)SettingsDataType.String)
                         items[i].SetMinMaxDefFromFourBytes(minimums[i], maximums[i], defaults[i]);
             }
-            else // device will not change type but this setting corrects cublicallyformat
+            else // the limits cannot be read: minimum 1 and maximum 0 mark that there is no limit
             {
                 for (int i = 0; i < n; i++)
                     items[i].SetMinMaxDefFromFourBytes(1, 0, 0);
